@@ -316,8 +316,8 @@ namespace RobotSimulator
                     Matrix delta_q = Matrix.Transpose(jacob) * finverse;
                     for (int i = 0; i < previousTheta.Length; i++)//update joint angles
                     {
-                        // The step is radians-based, yet theta is read as degrees by the DH rows.
-                        previousTheta[i] += delta_q[i, 0] * 1;
+                        // The step is in radians and theta in degrees, as the DH rows read it.
+                        previousTheta[i] += delta_q[i, 0] * 180 / Math.PI;
                     }
                     // This call also refreshes the cached axes, origins and tip used by the next
                     // Jacobian.

@@ -215,7 +215,7 @@ namespace RobotSimulator
 
             GL.ShadeModel(ShadingModel.Smooth);
 
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
             GL.Enable(EnableCap.Blend);
 
             // Lequal lets the grid lines at z = 0 pass the depth test over the black plane quad
@@ -919,7 +919,7 @@ namespace RobotSimulator
                                     Vector3d linearVector = new Vector3d();
 
                                     pick.armConfigures[hitTable[0]].GetAbPartTransform(sixAxisArm3DModel[hitTable[0]].hit, ref v, ref hitNow, false);
-                                    Vector3d originOfRotation = OriginOfRotation(0, sixAxisArm3DModel[hitTable[0]].hit, ToMatrix4d(hitNow), ref linearVector);
+                                    Vector3d originOfRotation = OriginOfRotation(hitTable[0], sixAxisArm3DModel[hitTable[0]].hit, ToMatrix4d(hitNow), ref linearVector);
                                     Vector3d worldNow = MouseDisplacementToWorld(mousePosition, oldMousePosition);
 
                                     Vector3d v1 = ProjectVectorToPlane(worldNow, linearVector);

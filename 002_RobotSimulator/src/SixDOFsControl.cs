@@ -31,9 +31,9 @@ namespace RobotSimulator {
 		public SixDOFsControl() {
 			// The four bytes are each arrow's pick colour; Click rebuilds an ID from a picked
 			// pixel and compares it with the arrow's ID.
-			x = new Arrow(new byte[] { 254, 253, 0, 251 });
-			y = new Arrow(new byte[] { 253, 253, 0, 250 });
-			z = new Arrow(new byte[] { 253, 252, 0, 249 });
+			x = new Arrow(new byte[] { 254, 253, 0, 255 });
+			y = new Arrow(new byte[] { 253, 253, 0, 255 });
+			z = new Arrow(new byte[] { 253, 252, 0, 255 });
 
 			x.vector = new Vector3d(1, 0, 0);
 			y.vector = new Vector3d(0, 1, 0);
