@@ -507,7 +507,7 @@ namespace SolvoVio
                 {
                     case "MenuItem":
                         MenuItem menuItem = (MenuItem)sender;
-                        if (menuItem.Header.ToString().ToUpper().Contains(".CPCPROJECT"))
+                        if (menuItem.Header.ToString().ToUpper().Contains(".TALSALIAPROJECT"))
                         {
                             ProjectName = menuItem.Header.ToString();
                             ProjectPath = System.IO.Path.GetDirectoryName(ProjectName);

@@ -1,0 +1,9 @@
+namespace SolvoVio.Syntax
+{
+    /// <summary>
+    /// The interpreter programs' language for the editor.
+    /// </summary>
+    public class CustomSyntaxLanguage
+    {
+    }
+}
