@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using ActiproSoftware.Windows.Controls.Docking.Primitives;
@@ -46,18 +47,25 @@ namespace ActiproSoftware.Windows.Controls.Docking.Primitives
 
         public bool CanClose { get; set; } = true;
         public bool IsOpen { get; set; } = true;
-        public bool IsActive { get; private set; }
+        /// <summary>Whether this is the window that its dock site activated last.</summary>
+        public bool IsActive { get { return dockSite != null && dockSite.ActiveWindow == this; } }
         public bool IsFloating { get { return floatingWindow != null; } }
         public SizeToContentModes SizeToContentModes { get; set; }
 
-        /// <summary>Opens the window in its dock site's container of its kind and selects it.</summary>
+        /// <summary>
+        /// Opens the window in its dock site's container of its kind, shows and selects it, and
+        /// makes it the site's active window.
+        /// </summary>
         public void Activate()
         {
             if (!IsFloating && Parent == null && dockSite != null)
                 dockSite.FindContainer(this)?.Items.Add(this);
+            if (Parent is ItemsControl container)
+                container.Visibility = Visibility.Visible;
             IsOpen = true;
             IsSelected = true;
-            IsActive = true;
+            if (dockSite != null)
+                dockSite.ActiveWindow = this;
         }
 
         public void Close()
@@ -72,7 +80,8 @@ namespace ActiproSoftware.Windows.Controls.Docking.Primitives
                 window.Close();
             }
             IsOpen = false;
-            IsActive = false;
+            if (IsActive)
+                dockSite.ActiveWindow = null;
         }
 
         /// <summary>Shows the content in a window of its own at the given screen point.</summary>
@@ -93,6 +102,8 @@ namespace ActiproSoftware.Windows.Controls.Docking.Primitives
                 ShowInTaskbar = false
             };
             floatingWindow.Closed += (s, e) => floatingWindow = null;
+            // Keys pressed in the floating window reach the docking window's own KeyDown handlers.
+            floatingWindow.KeyDown += (s, e) => RaiseEvent(new KeyEventArgs(e.KeyboardDevice, e.InputSource, e.Timestamp, e.Key) { RoutedEvent = Keyboard.KeyDownEvent });
             floatingWindow.Show();
             IsOpen = true;
         }
@@ -128,6 +139,8 @@ namespace ActiproSoftware.Windows.Controls.Docking
 
     public class DockSite : ContentControl
     {
+        internal DockingWindow ActiveWindow { get; set; }
+
         /// <summary>The first container under this site that holds windows of the given kind.</summary>
         internal ItemsControl FindContainer(DockingWindow window)
         {
