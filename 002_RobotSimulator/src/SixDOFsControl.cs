@@ -30,7 +30,8 @@ namespace RobotSimulator {
 
 		public SixDOFsControl() {
 			// The four bytes are each arrow's pick colour; Click rebuilds an ID from a picked
-			// pixel and compares it with the arrow's ID.
+			// pixel and compares it with the arrow's ID. They differ in red and green and are
+			// opaque, since a framebuffer without alpha (OpenTK's GLControl on X11) reads 255.
 			x = new Arrow(new byte[] { 254, 253, 0, 255 });
 			y = new Arrow(new byte[] { 253, 253, 0, 255 });
 			z = new Arrow(new byte[] { 253, 252, 0, 255 });
