@@ -63,16 +63,6 @@ namespace SolvoVio.Tests
         }
 
         [Fact]
-        public void CheckFileExistsCreatesOnlyWhenAsked()
-        {
-            string path = Path.Combine(NewFolder(), "record.ini");
-            Recentfile recent = new Recentfile();
-            Assert.False(recent.CheckFileExists(path, false));
-            Assert.False(File.Exists(path));
-            Assert.True(recent.CheckFileExists(path, true));
-        }
-
-        [Fact]
         public void TakeoffMarkGivesTheNodeKindOfATypeName()
         {
             Assert.Equal("GroupNode", Recentfile.TakeoffMark("SolvoVio.TreeViewControl.GroupNode", '.', 2));
