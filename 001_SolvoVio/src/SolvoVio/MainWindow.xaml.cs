@@ -985,6 +985,8 @@ namespace SolvoVio
         {
             try
             {
+                // Ctrl+S leaves the focus in the editor, so its text is stored here as on focus loss.
+                SaveEditorProgram(Project.ProgramList.FindIndex(x => x.ProgramName == Project.ProgramName));
                 XMLSerialize.Serialize2Xml(ProjectName, Project);
                 Program.SaveProgramFiles(Project, ProjectPath);  //output program files
                 Changed(false, "SaveProject");
