@@ -24,7 +24,7 @@ namespace SolvoVio.Tests
             string folder = NewFolder();
             string projectFile = Path.Combine(folder, "Demo.talsaliaProject");
             InterpreterProject project = new InterpreterProject("Demo", "");
-            project.ProgramList.Add(new Program("Main", "a = 1\nb = 2") { ScrollVoffset = 3 });
+            project.ProgramList.Add(new Program("Main", "a = 1\r\nCALL(Sub)\r\nb = 2") { ScrollVoffset = 3 });
             project.ProgramList.Add(new Program("Sub", "c = 3"));
             Directory.CreateDirectory(Path.Combine(folder, "tmp"));
             File.WriteAllText(Path.Combine(folder, "tmp", "Deleted.talsalia"), "old");
@@ -35,7 +35,7 @@ namespace SolvoVio.Tests
 
             Assert.Equal("Demo", opened.ProjectName);
             Assert.Equal(new[] { "Main", "Sub" }, opened.ProgramList.Select(p => p.ProgramName));
-            Assert.Equal("a = 1\nb = 2", opened.ProgramList[0].ProgramContent);
+            Assert.Equal("a = 1\r\nCALL(Sub)\r\nb = 2", opened.ProgramList[0].ProgramContent);
             Assert.Equal(3, opened.ProgramList[0].ScrollVoffset);
             // The files that the upload finds with MainWindow's pattern: exactly the programs.
             Assert.Equal(new[] { "Main.talsalia", "Sub.talsalia" },

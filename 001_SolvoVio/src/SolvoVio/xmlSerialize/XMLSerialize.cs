@@ -1,4 +1,5 @@
 using System.IO;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace SolvoVio.xmlSerialize
@@ -10,9 +11,11 @@ namespace SolvoVio.xmlSerialize
     {
         public static void Serialize2Xml(string path, object obj)
         {
-            using (FileStream stream = File.Create(path))
+            // Carriage returns are written as character references, since reading XML turns a
+            // plain "\r\n" into "\n".
+            using (XmlWriter writer = XmlWriter.Create(path, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize }))
             {
-                new XmlSerializer(obj.GetType()).Serialize(stream, obj);
+                new XmlSerializer(obj.GetType()).Serialize(writer, obj);
             }
         }
 
