@@ -1,6 +1,7 @@
 // Stand-in for ActiproSoftware's WPF syntax editor, which no package registry serves. The editor
 // is WPF's own TextBox; it keeps what MainWindow and SolvoVio.Syntax set and read: the text and
-// its lines, the selection, the scroll line and the document's current-statement marker.
+// its lines, the selection, the scroll line and the document's current-statement marker. Offsets
+// count a line break as one character, "\r\n" too, as the editor's do.
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
@@ -50,9 +51,26 @@ namespace ActiproSoftware.Text
         internal TextSnapshot(string text)
         {
             List<TextSnapshotLine> lines = new List<TextSnapshotLine> { new TextSnapshotLine(0) };
-            for (int i = 0; i < text.Length; i++)
-                if (text[i] == '\n') lines.Add(new TextSnapshotLine(i + 1));
+            for (int i = 0, offset = 1; i < text.Length; i++, offset++)
+            {
+                if (IsCrLf(text, i)) i++;
+                if (text[i] == '\n') lines.Add(new TextSnapshotLine(offset));
+            }
             Lines = lines;
+        }
+
+        private static bool IsCrLf(string text, int i)
+        {
+            return text[i] == '\r' && i + 1 < text.Length && text[i + 1] == '\n';
+        }
+
+        /// <summary>The index in text of an offset that counts "\r\n" as one character.</summary>
+        internal static int TextIndex(string text, int offset)
+        {
+            int index = 0;
+            for (; offset > 0 && index < text.Length; offset--)
+                index += IsCrLf(text, index) ? 2 : 1;
+            return index;
         }
 
         public IReadOnlyList<TextSnapshotLine> Lines { get; }
@@ -171,8 +189,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor
 
         public void SelectRange(TextRange range, SelectionModes mode)
         {
-            int start = Math.Max(0, Math.Min(range.StartOffset, editor.Text.Length));
-            int end = Math.Max(start, Math.Min(range.EndOffset, editor.Text.Length));
+            int start = TextSnapshot.TextIndex(editor.Text, range.StartOffset);
+            int end = Math.Max(start, TextSnapshot.TextIndex(editor.Text, range.EndOffset));
             editor.Select(start, end - start);
         }
     }
@@ -205,6 +223,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor
         {
             AcceptsReturn = true;
             AcceptsTab = true;
+            // The editor selects an error line while the error list holds the focus.
+            IsInactiveSelectionHighlightEnabled = true;
             ActiveView = new EditorView(this);
             TextChanged += (s, e) => DocumentTextChanged?.Invoke(this, new EditorSnapshotChangedEventArgs());
         }
