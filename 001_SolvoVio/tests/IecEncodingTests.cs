@@ -22,6 +22,7 @@ namespace SolvoVio.Tests
         [InlineData("TIME", "T#1d1h1m1s250ms", "T#1d1h1m1s250ms")]
         [InlineData("TOD", "TOD#01:02:03.5", "TOD#01:02:03.5")]
         [InlineData("STRING(80)", "Axis 1", "Axis 1")]
+        [InlineData("STRING", "軸1 停止", "軸1 停止")]
         public void ValuesRoundTripThroughTheirBinaryForm(string type, string text, string shown)
         {
             Assert.Equal(shown, iec.GetString(type, iec.GetBytes(type, text)));

@@ -470,14 +470,15 @@ namespace Welsarel.Studio.Axes
             }
             else if (_type == "STRING")
             {
-                // The length must fit the single count byte. Example: "AB" gives {2, 'A', 'B'}.
-                if (data.Length > 126)
+                // The encoded length must fit the single count byte. Example: "AB" gives {2, 'A', 'B'}.
+                byte[] text = Encoding.Default.GetBytes(data);
+                if (text.Length > 126)
                 {
                     throw new ArgumentException("string too long");
                 }
-                byte[] x = new byte[data.Length+1];
-                x[0] = (byte)data.Length;
-                Encoding.Default.GetBytes(data).CopyTo(x, 1);
+                byte[] x = new byte[text.Length+1];
+                x[0] = (byte)text.Length;
+                text.CopyTo(x, 1);
                 return x;
             }
             else
