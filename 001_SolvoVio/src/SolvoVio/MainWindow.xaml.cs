@@ -2249,7 +2249,7 @@ namespace SolvoVio
             {
                 Space1 = SE_txt.Text.IndexOf(Environment.NewLine, Space1) + 1;
             }
-            LineSelectSPosition = (Space1 - LinePOS) + 1;
+            LineSelectSPosition = LinePOS > 0 ? (Space1 - LinePOS) + 1 : 0;
             LineSelectLength = SE_txt.Text.IndexOf(Environment.NewLine, Space1) - LinePOS;
             if (!(LineSelectLength > 0))
             {
