@@ -20,6 +20,8 @@ namespace SolvoVio.Tests
         [InlineData("DT", "DT#2023-05-17-08:30:15.25", "DT#2023-05-17-08:30:15.25")]
         [InlineData("DATE", "D#2023-05-17", "D#2023-05-17")]
         [InlineData("TIME", "T#1d1h1m1s250ms", "T#1d1h1m1s250ms")]
+        [InlineData("TIME", "T#0d0h30s500ms", "T#0d0h0m30s500ms")]
+        [InlineData("TIME", "T#0d0h1m500ms", "T#0d0h1m0s500ms")]
         [InlineData("TOD", "TOD#01:02:03.5", "TOD#01:02:03.5")]
         [InlineData("STRING(80)", "Axis 1", "Axis 1")]
         [InlineData("STRING", "軸1 停止", "軸1 停止")]

@@ -15,9 +15,9 @@ namespace SolvoVio.Tests
         {
             string comment;
             var table = new TalsaliaVipClient().ParseSymbolTable(
-                "# first\n## dropped\nA.x[10] INT - 2 3\nA.x[2] INT - 2 2\nB:A.z INT - 2 9\n# second\nA.x[1] INT - 2 1\nA.y DINT - 4 -\n", out comment);
+                "# first\n#\n## dropped\nA.x[10] INT - 2 3\nA.x[2] INT - 2 2\nB:A.z INT - 2 9\n# second\nA.x[1] INT - 2 1\nA.y DINT - 4 -\n", out comment);
 
-            Assert.Equal("# first" + Environment.NewLine + "# second", comment);
+            Assert.Equal("# first" + Environment.NewLine + "#" + Environment.NewLine + "# second", comment);
             Assert.Equal(new[] { "A.x[1]", "A.x[2]", "A.x[10]", "A.y" }, table.Select(s => s.Path));
             Assert.Equal(-1, table.Single(s => s.Path == "A.y").Handle);
         }

@@ -821,8 +821,9 @@ namespace SolvoVio
                 }
                 else if (Resutl == MessageBoxResult.Cancel)
                 {
-                    // Cancel keeps the window open.
+                    // Cancel keeps the window open, and the controller connection with it.
                     e.Cancel = true;
+                    return;
                 }
             }
             ConnectionSetting.DisconnectScoketServer();
@@ -945,7 +946,7 @@ namespace SolvoVio
                 return;
             }
             Project.ProgramList[curProgramIndx].ProgramContent = InterpretertextBox.Text;
-            Project.ProgramList[curProgramIndx].ScrollVoffset = InterpretertextBox.ActiveView.ScrollState.HorizontalAmount;
+            Project.ProgramList[curProgramIndx].ScrollVoffset = InterpretertextBox.ActiveView.ScrollState.Position.Line;
         }
 
         private void InterpretertextBox_DocumentTextChanged(object sender, EditorSnapshotChangedEventArgs e)
@@ -991,8 +992,10 @@ namespace SolvoVio
                 Program.SaveProgramFiles(Project, ProjectPath);  //output program files
                 Changed(false, "SaveProject");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The Save buttons stay enabled, so the project still counts as unsaved.
+                MessageBox.Show(this, "Project could not be saved: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1382,8 +1385,9 @@ namespace SolvoVio
             nameBase = Name + "_copy";
             // Example: with Name "A" and existing names "A", "A_copy1" and "A_copy3", the sorted
             // matches are A_copy1 and A_copy3. Slot 1 is taken and slot 2 differs from A_copy3, so
-            // "A_copy2" is returned and the gap is filled.
-            List<string> GroupKeyword = NameGroup.Where(x => x.Contains(nameBase)).OrderBy(y => y).ToList();
+            // "A_copy2" is returned and the gap is filled. Shorter names sort first, so A_copy10
+            // follows A_copy9.
+            List<string> GroupKeyword = NameGroup.Where(x => x.Contains(nameBase)).OrderBy(y => y.Length).ThenBy(y => y).ToList();
             if (GroupKeyword.Count == 0)
             {
                 // First clash: "Main" becomes "Main_copy1".

@@ -14,8 +14,8 @@ namespace sshCmd
         ScpClient ssh;
         SftpClient sftp;
         /// <summary>
-        /// Reports only the SCP client's state; the SFTP client is connected and disconnected
-        /// together with it.
+        /// Reports only the SCP client's state; Connect also connects the SFTP client when it is
+        /// not connected.
         /// </summary>
         public bool Connected
         {
@@ -50,6 +50,9 @@ namespace sshCmd
                 if (!this.Connected)
                 {
                     ssh.Connect();
+                }
+                if (!sftp.IsConnected)
+                {
                     sftp.Connect();
                 }
                 return true;

@@ -51,9 +51,8 @@ namespace SolvoVio.Connection
             TextBox ipTxtbox = (TextBox)sender;
 
             #region 檢查輸入夾位格式 正則表達式
-            // The pattern is not anchored to the whole text and allows 1 to 3 digits per part, so
-            // it checks only that a dotted group of four numbers appears.
-            Regex regex = new Regex(@"\b\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}\b");
+            // The whole text must be four dotted numbers from 0 to 255.
+            Regex regex = new Regex(@"^((25[0-5]|2[0-4]\d|1?\d?\d)\.){3}(25[0-5]|2[0-4]\d|1?\d?\d)$");
             bool ip = regex.IsMatch(ipTxtbox.Text.Trim());
             if (ip)
             {
@@ -75,8 +74,8 @@ namespace SolvoVio.Connection
         {
             #region 檢查輸入是否是整數
             int IsInt;
-            // Any Int32 passes, including 0 and negative numbers; the range is not checked here.
-            bool IsPort = int.TryParse(portTextbox.Text.Trim(), out IsInt);
+            // Only a port number from 1 to 65535 passes.
+            bool IsPort = int.TryParse(portTextbox.Text.Trim(), out IsInt) && IsInt > 0 && IsInt <= 65535;
             if (IsPort)
             {
                 portTextbox.Background = Brushes.White;
@@ -95,8 +94,8 @@ namespace SolvoVio.Connection
         /// <param name="e"></param>
         private void PasswordTextbox_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            // The two boxes stay in sync only through KeyUp, so both always hold the same password
-            // whichever one is visible.
+            // Typing here updates the masked box, and any change of the masked box, typed or
+            // pasted, updates this one, so both hold the same password whichever one is visible.
             PasswordPswbox.Password = PasswordTextbox.Text;
         }
 
@@ -105,7 +104,7 @@ namespace SolvoVio.Connection
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void PasswordPswbox_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
+        private void PasswordPswbox_PasswordChanged(object sender, RoutedEventArgs e)
         {
             PasswordTextbox.Text = PasswordPswbox.Password;
         }

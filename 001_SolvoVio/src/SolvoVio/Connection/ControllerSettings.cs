@@ -25,9 +25,9 @@ namespace SolvoVio.Connection
         public static bool PingController(string PingIP)
         {
             //Ping 連線功能 連線ip
-            System.Net.NetworkInformation.Ping Ping = new System.Net.NetworkInformation.Ping();
-            //送出確認訊號要求訊號回應時間 設定1毫秒
-            System.Net.NetworkInformation.PingReply Status = Ping.Send(PingIP, 1);
+            using System.Net.NetworkInformation.Ping Ping = new System.Net.NetworkInformation.Ping();
+            //送出確認訊號要求訊號回應時間 設定1秒
+            System.Net.NetworkInformation.PingReply Status = Ping.Send(PingIP, 1000);
             // Any reply status other than Success, including a timeout, gives false.
             if (Status.Status != System.Net.NetworkInformation.IPStatus.Success)
             {

@@ -384,7 +384,8 @@ namespace Welsarel.Studio.Axes
             {
                 string errmsg = "invalid TIME format";
                 // Units are searched in the order d, h, m, s, ms, each after the previous match.
-                // Any unit may be missing. Example: "T#0d0h1m30s0ms" gives 90 s.
+                // Any unit may be missing; the m and s of "ms" are not taken for minutes or seconds.
+                // Example: "T#0d0h1m30s0ms" gives 90 s.
                 if (data.Length < 13 || data.Substring(0, 2) != "T#")
                 {
                     throw new ArgumentException(errmsg);
@@ -405,13 +406,13 @@ namespace Welsarel.Studio.Axes
                     start = pos + 1;
                 }
                 pos = data.IndexOf("m", start);
-                if (pos >= 0)
+                if (pos >= 0 && pos != data.IndexOf("ms", start))
                 {
                     mins = UInt16.Parse(data.Substring(start, pos - start));
                     start = pos + 1;
                 }
                 pos = data.IndexOf("s", start);
-                if (pos >= 0)
+                if (pos >= 0 && pos != data.IndexOf("ms", start) + 1)
                 {
                     secs = UInt16.Parse(data.Substring(start, pos - start));
                     start = pos + 1;

@@ -132,7 +132,7 @@ namespace Welsarel.Studio.Axes
             {
                 if (line.IndexOf("#") == 0)
                 {
-                    if(line.Substring(1,1)!="#")
+                    if(line.IndexOf("##")!=0)
                     {
                         if (comment == "")
                             comment = line;
