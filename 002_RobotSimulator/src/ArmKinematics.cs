@@ -345,7 +345,7 @@ namespace RobotSimulator
 
                     double angleOrientation = Math.Acos(resultOrientation.W) * 2.0f;
 
-                    // At zero angle error[3..5] keep their previous values.
+                    // At zero angle there is no orientation error.
                     if (!angleOrientation.Equals(0.0))
                     {
                         OpenTK.Vector3d rotationalAxis = new OpenTK.Vector3d(resultOrientation.X / Math.Sin(angleOrientation / 2.0), resultOrientation.Y / Math.Sin(angleOrientation / 2.0), resultOrientation.Z / Math.Sin(angleOrientation / 2.0));
@@ -356,7 +356,7 @@ namespace RobotSimulator
                     }
                     else
                     {
-
+                        error[3] = error[4] = error[5] = 0;
                     }
 
                     inc++;

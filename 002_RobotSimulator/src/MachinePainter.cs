@@ -437,7 +437,7 @@ namespace RobotSimulator
             for (int j = 0; j < sixAxisArm3DModel[index].BufferObject.Length; j++)
             {
                 BufferObject temp = sixAxisArm3DModel[index].BufferObject[j];
-                for (int i = 0; i < temp.triangles; i++)
+                for (int i = 0; i < temp.triangles * 3; i++)
                 {
                     x = temp.vertexArray[3 * i + 0] + sixAxisArm3DModel[index].assemblyInfo.PartJointCenter[j][0];
                     y = temp.vertexArray[3 * i + 1] + sixAxisArm3DModel[index].assemblyInfo.PartJointCenter[j][1];
@@ -790,6 +790,7 @@ namespace RobotSimulator
             sceneCenter = new Vector3d(1, 0, 0);
 
             loadModel = false;
+            hitTable = null;
             GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
             glControl_.SwapBuffers();
             if (pick != null)
@@ -810,7 +811,8 @@ namespace RobotSimulator
                 else if (button == MouseButtons.Right)
                 {
                     mouseState = MOUSE_STATE.MOUSE_RIGHT_UP;
-                    sixAxisArm3DModel[0].sixDOFsControl.DraggingDone();
+                    if (hitTable != null)
+                        sixAxisArm3DModel[hitTable[0]].sixDOFsControl.DraggingDone();
                 }
 
             }

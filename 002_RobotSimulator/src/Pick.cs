@@ -81,6 +81,7 @@ namespace RobotSimulator
             arms[index][indexOfPart].UserIndex = objectArrayPointer;
             arms[index][indexOfPart].CollisionFlags |= CollisionFlags.KinematicObject;
             arms[index][indexOfPart].ActivationState = ActivationState.DisableSimulation;
+            arrayLookUp.Add(objectArrayPointer, new IntVector2(index, indexOfPart));
             objectArrayPointer++;
         }
 
@@ -116,11 +117,14 @@ namespace RobotSimulator
                 armConfigures[index].GetAbPartTransform(indexOfPart, ref eulerRotation, ref absTransform, true);
 
                 // The body leaves the world before its shape and motion state are disposed, so the
-                // world never steps or ray-tests a body whose parts have been released.
+                // world never steps or ray-tests a body whose parts have been released. Its key
+                // goes on to the new body.
                 world.RemoveRigidBody(arms[index][indexOfPart]);
+                int userIndex = arms[index][indexOfPart].UserIndex;
 
                 arms[index][indexOfPart].CollisionShape.Dispose();
                 arms[index][indexOfPart].MotionState.Dispose();
+                arms[index][indexOfPart].Dispose();
 
                 armConfigures[index].DisposeGImpactShape(indexOfPart);
                 armConfigures[index].ReCreateGImpactShape(indexOfPart, eulerRotation);
@@ -128,7 +132,7 @@ namespace RobotSimulator
                 // LocalCreateRigidBody places the new body at absTransform and adds it to the
                 // world.
                 arms[index][indexOfPart] = LocalCreateRigidBody(0.0f, absTransform, armConfigures[index].GetGImpactShape(indexOfPart));
-                arms[index][indexOfPart].UserIndex = indexOfPart;
+                arms[index][indexOfPart].UserIndex = userIndex;
                 arms[index][indexOfPart].CollisionFlags |= CollisionFlags.KinematicObject;
                 arms[index][indexOfPart].ActivationState = ActivationState.DisableSimulation;
             }

@@ -27,9 +27,10 @@ namespace RobotSimulator
             header = null;
             if (path == null) throw new ArgumentNullException("未輸入路徑");
             if (!File.Exists(path)) return null;
+            FileStream stlReader = null;
             try
             {
-                FileStream stlReader = File.Open(path, FileMode.Open, FileAccess.Read);
+                stlReader = File.Open(path, FileMode.Open, FileAccess.Read);
                 int fileLen = (int)stlReader.Length;
                 byte[] readBuffer = new byte[80];
                 fileLen -= 80;                                      //80-byte header
@@ -78,7 +79,7 @@ namespace RobotSimulator
                         result[i].colorValid = true;
                         // The channels come from bits 11-15, 6-10 and 1-5, in that order.
                         // Attribute 0x0843 gives 1 in each channel.
-                        result[i].color[0] = BitConverter.ToInt16(readBuffer, 48) >> 11;
+                        result[i].color[0] = (BitConverter.ToInt16(readBuffer, 48) >> 11) & 0x1f;
                         result[i].color[1] = (BitConverter.ToInt16(readBuffer, 48) >> 6) & 0x1f;
                         result[i].color[2] = (BitConverter.ToInt16(readBuffer, 48) >> 1) & 0x1f;
                     }
@@ -93,6 +94,10 @@ namespace RobotSimulator
                 header = null;
                 return null;
             }
+            finally
+            {
+                stlReader?.Close();                                 //release the file on every path
+            }
             return result;
         }
 
@@ -106,9 +111,10 @@ namespace RobotSimulator
             string header = null;
             if (path == null) throw new ArgumentNullException("未輸入路徑");
             if (!File.Exists(path)) return null;
+            FileStream stlReader = null;
             try
             {
-                FileStream stlReader = File.Open(path, FileMode.Open, FileAccess.Read);
+                stlReader = File.Open(path, FileMode.Open, FileAccess.Read);
                 int fileLen = (int)stlReader.Length;
                 byte[] readBuffer = new byte[80];
                 fileLen -= 80;                                      //80-byte header
@@ -144,7 +150,7 @@ namespace RobotSimulator
                     if ((BitConverter.ToInt16(readBuffer, 48) & 1) == 1)
                     {
                         result[i].colorValid = true;
-                        result[i].color[0] = BitConverter.ToInt16(readBuffer, 48) >> 11;
+                        result[i].color[0] = (BitConverter.ToInt16(readBuffer, 48) >> 11) & 0x1f;
                         result[i].color[1] = (BitConverter.ToInt16(readBuffer, 48) >> 6) & 0x1f;
                         result[i].color[2] = (BitConverter.ToInt16(readBuffer, 48) >> 1) & 0x1f;
                     }
@@ -155,6 +161,10 @@ namespace RobotSimulator
             {
                 numOfTri = 0;
                 return null;
+            }
+            finally
+            {
+                stlReader?.Close();                                 //release the file on every path
             }
             return result;
         }

@@ -16,7 +16,7 @@ namespace RobotSimulator
         public VirtualTrackBall()
         {
             origin = new Vector3d();
-            rotationMatrix = new Matrix4d();
+            rotationMatrix = Matrix4d.Identity;
         }
 
         public void SetScale(Vector3d scale)
@@ -67,8 +67,8 @@ namespace RobotSimulator
             // and it stays stable near 0 and π where acos of a normalised dot would not.
             theta = Math.Atan2(axisOfRotation.Length, Vector3d.Dot(Pa, Pc));
             // Normalise after theta is taken, because theta needs the unnormalised cross length.
-            // Parallel vectors give a zero axis.
-            axisOfRotation.Normalize();
+            // Parallel vectors give a zero axis, which is left as it is.
+            if (axisOfRotation.Length > 0) axisOfRotation.Normalize();
         }
     }
 }

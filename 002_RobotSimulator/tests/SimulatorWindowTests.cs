@@ -56,12 +56,12 @@ namespace RobotSimulator.Tests
             return form.painter.LinkData.robotData[0].robotJointAngle;
         }
 
-        private static Vector3 ToolPosition(MainForm form)
+        private static Vector3 ToolPosition(MainForm form, int arm = 0)
         {
             Pick pick = (Pick)typeof(MachinePainter).GetField("pick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form.painter);
             Vector3 scale = new Vector3();
             Matrix4 transform = new Matrix4();
-            pick.armConfigures[0].GetAbPartTransform(7, ref scale, ref transform, false);
+            pick.armConfigures[arm].GetAbPartTransform(7, ref scale, ref transform, false);
             return transform.Row3.Xyz;
         }
 
@@ -143,6 +143,41 @@ namespace RobotSimulator.Tests
                 Assert.True(after.Y - before.Y > 50, "tool moved from " + before + " to " + after);
                 Assert.True(Math.Abs(after.X - before.X) < 5 && Math.Abs(after.Z - before.Z) < 5, "tool left the arrow: " + after);
                 Assert.NotEqual(0, Angles(form)[0]);
+            }
+        }
+
+        [Fact]
+        public void ResetAfterPickingASecondArmLetsOneArmLoad()
+        {
+            // A second arm, its turret turned a quarter turn, beside the sample arm.
+            string second = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Model", "TurnedArm");
+            System.IO.Directory.CreateDirectory(second);
+            foreach (string file in System.IO.Directory.GetFiles("Model/SixAxisArm"))
+                System.IO.File.Copy(file, System.IO.Path.Combine(second, System.IO.Path.GetFileName(file)), true);
+            string[] attributes = System.IO.File.ReadAllLines("Model/SixAxisArm/SixAxisArm.txt");
+            attributes[0] = "0 90" + attributes[0].Substring(3);
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(second, "SixAxisArm.txt"), attributes);
+            try
+            {
+                using (MainForm form = Open("(all)"))
+                {
+                    // A left-click on the tool of arm 1 picks it and shows its handle.
+                    Vector3 tool = ToolPosition(form, 1);
+                    Point click = Project(form, tool.Y, tool.Z - 20);
+                    Mouse(form, "MouseDown", MouseButtons.Left, click);
+                    Mouse(form, "MouseUp", MouseButtons.Left, click);
+                    SixAxisArm3DModel[] arms = (SixAxisArm3DModel[])typeof(MachinePainter).GetField("sixAxisArm3DModel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form.painter);
+                    Assert.Equal(7, arms[1].hit);
+
+                    form.resetButton.PerformClick();
+                    form.modelBox.SelectedItem = "SixAxisArm";
+                    form.loadButton.PerformClick();
+                    Assert.True(form.painter.IsLoadModel);
+                }
+            }
+            finally
+            {
+                System.IO.Directory.Delete(second, true);
             }
         }
 
