@@ -100,21 +100,21 @@ namespace RobotSimulator
 
             if(ps == PART_SHAPE.CONVEXHULL)
             {
-                OpenTK.Vector3 eulerRotation = new OpenTK.Vector3();
+                OpenTK.Vector3 scale = new OpenTK.Vector3();
                 OpenTK.Matrix4 absTransform = new OpenTK.Matrix4();
                 // For a convex hull it is enough to move the existing body's motion state. The
                 // shape itself is left unchanged.
-                armConfigures[index].GetAbPartTransform(indexOfPart, ref eulerRotation, ref absTransform, false);
+                armConfigures[index].GetAbPartTransform(indexOfPart, ref scale, ref absTransform, false);
                 //For DefaultMotionState
                 arms[index][indexOfPart].MotionState.WorldTransform = OpenTKToBullet(absTransform);
             }
             else if(ps == PART_SHAPE.GIMPACTMESH)
             {
-                OpenTK.Vector3 eulerRotation = new OpenTK.Vector3();
+                OpenTK.Vector3 scale = new OpenTK.Vector3();
                 OpenTK.Matrix4 absTransform = new OpenTK.Matrix4();
-                // For a GImpact mesh, the rotation is baked into a rebuilt shape (the true flag
-                // and eulerRotation), so the body is rebuilt rather than moved.
-                armConfigures[index].GetAbPartTransform(indexOfPart, ref eulerRotation, ref absTransform, true);
+                // For a GImpact mesh, the scale is baked into a rebuilt shape (the true flag
+                // extracts it into scale), so the body is rebuilt rather than moved.
+                armConfigures[index].GetAbPartTransform(indexOfPart, ref scale, ref absTransform, true);
 
                 // The body leaves the world before its shape and motion state are disposed, so the
                 // world never steps or ray-tests a body whose parts have been released. Its key
@@ -127,7 +127,7 @@ namespace RobotSimulator
                 arms[index][indexOfPart].Dispose();
 
                 armConfigures[index].DisposeGImpactShape(indexOfPart);
-                armConfigures[index].ReCreateGImpactShape(indexOfPart, eulerRotation);
+                armConfigures[index].ReCreateGImpactShape(indexOfPart, scale);
 
                 // LocalCreateRigidBody places the new body at absTransform and adds it to the
                 // world.

@@ -266,11 +266,11 @@ namespace RobotSimulator {
 
 		public void Dragging(Vector3d worldCursor) {
 			if(sixDOFsState == SixDOFsState.Rotation_Click) {
-				bool sobacz;
-				Pc = virtualTrackBall.GetVector(worldCursor, out sobacz);
+				bool outside;
+				Pc = virtualTrackBall.GetVector(worldCursor, out outside);
 				// Leaving the sphere mid-drag ends the rotation; Pc is reset so no final step is
 				// applied.
-				if(sobacz) {
+				if(outside) {
 					Pc = Pa;
 					sixDOFsState = SixDOFsState.NULL;
 				}
