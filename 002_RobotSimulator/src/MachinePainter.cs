@@ -838,7 +838,7 @@ namespace RobotSimulator
 
                         Vector3d near;
                         Vector3d far;
-                        Vector3d normal = MouseCursorToWorld(mousePosition, out near, out far);
+                        MouseCursorToWorld(mousePosition, out near, out far);
                         Vector3 n = new Vector3((float)near[0], (float)near[1], (float)near[2]);
                         Vector3 f = new Vector3((float)far[0], (float)far[1], (float)far[2]);
 
@@ -870,7 +870,7 @@ namespace RobotSimulator
                                 GL.ReadPixels((int)mousePosition[0], height - (int)mousePosition[1], 1, 1, PixelFormat.Rgba, PixelType.UnsignedByte, pickColor);
                                 Vector3d near;
                                 Vector3d far;
-                                Vector3d normal = MouseCursorToWorld(mousePosition, out near, out far);
+                                MouseCursorToWorld(mousePosition, out near, out far);
                                 sixAxisArm3DModel[hitTable[0]].sixDOFsControl.Click(pickColor, near);
                             }
                         }
@@ -984,7 +984,7 @@ namespace RobotSimulator
                             {
                                 Vector3d near;
                                 Vector3d far;
-                                Vector3d normal = MouseCursorToWorld(mousePosition, out near, out far);
+                                MouseCursorToWorld(mousePosition, out near, out far);
 
                                 sixAxisArm3DModel[hitTable[0]].sixDOFsControl.Dragging(near);
                             }
@@ -1303,22 +1303,22 @@ namespace RobotSimulator
         {
             return new Matrix4d()
             {
-                M11 = (double)m.M11,
-                M12 = (double)m.M12,
-                M13 = (double)m.M13,
-                M14 = (double)m.M14,
-                M21 = (double)m.M21,
-                M22 = (double)m.M22,
-                M23 = (double)m.M23,
-                M24 = (double)m.M24,
-                M31 = (double)m.M31,
-                M32 = (double)m.M32,
-                M33 = (double)m.M33,
-                M34 = (double)m.M34,
-                M41 = (double)m.M41,
-                M42 = (double)m.M42,
-                M43 = (double)m.M43,
-                M44 = (double)m.M44
+                M11 = m.M11,
+                M12 = m.M12,
+                M13 = m.M13,
+                M14 = m.M14,
+                M21 = m.M21,
+                M22 = m.M22,
+                M23 = m.M23,
+                M24 = m.M24,
+                M31 = m.M31,
+                M32 = m.M32,
+                M33 = m.M33,
+                M34 = m.M34,
+                M41 = m.M41,
+                M42 = m.M42,
+                M43 = m.M43,
+                M44 = m.M44
             };
         }
 
@@ -1329,7 +1329,7 @@ namespace RobotSimulator
 
         private Vector3d ToVector3d(Vector3 v)
         {
-            return new Vector3d((double)v.X, (double)v.Y, (double)v.Z);
+            return new Vector3d(v.X, v.Y, v.Z);
         }
 
         /// <summary>
@@ -1338,8 +1338,8 @@ namespace RobotSimulator
         /// </summary>
         private Vector3d MouseCursorToWorld(Vector2d mousePos, out Vector3d rayNear, out Vector3d rayFar)
         {
-            double TempWidth = (double)(2.0 * mousePos.X / width - 1.0);
-            double TempHeight = (double)(1.0 - 2.0 * mousePos.Y / height);
+            double TempWidth = 2.0 * mousePos.X / width - 1.0;
+            double TempHeight = 1.0 - 2.0 * mousePos.Y / height;
 
             Vector4d hNear = new Vector4d(TempWidth, TempHeight, -1, 1);
             Vector4d hFar = new Vector4d(TempWidth, TempHeight, 1, 1);
@@ -1360,13 +1360,13 @@ namespace RobotSimulator
         private Vector3d MouseDisplacementToWorld(Vector2d mousePosNow, Vector2d mousePosOld)
         {
             Vector3d worldPoint = new Vector3d();
-            double TempWidth = (double)(2.0 * mousePosNow.X / width - 1.0);
-            double TempHeight = (double)(1.0 - 2.0 * mousePosNow.Y / height);
+            double TempWidth = 2.0 * mousePosNow.X / width - 1.0;
+            double TempHeight = 1.0 - 2.0 * mousePosNow.Y / height;
 
             Vector4d hNow = new Vector4d(TempWidth, TempHeight, -1, 1);
 
-            TempWidth = (double)(2.0 * mousePosOld.X / width - 1.0);
-            TempHeight = (double)(1.0 - 2.0 * mousePosOld.Y / height);
+            TempWidth = 2.0 * mousePosOld.X / width - 1.0;
+            TempHeight = 1.0 - 2.0 * mousePosOld.Y / height;
             Vector4d hOld = new Vector4d(TempWidth, TempHeight, -1, 1);
 
             Matrix4d inverseMat = Matrix4d.Invert(lookatMatrix * orthMatrix);
@@ -1407,8 +1407,8 @@ namespace RobotSimulator
             linearVector = Vector3d.Transform(linearVector, m);
             linearVector = Vector3d.Normalize(linearVector);
             Vector3d A = ToVector3d(contactPoint) - pO;
-            Vector3d asdf = Vector3d.Dot(A, linearVector) * linearVector;
-            return pO + asdf;
+            Vector3d alongAxis = Vector3d.Dot(A, linearVector) * linearVector;
+            return pO + alongAxis;
         }
 
         /// <summary>
