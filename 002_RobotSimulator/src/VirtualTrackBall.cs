@@ -1,4 +1,3 @@
-using BulletSharp.SoftBody;
 using OpenTK;
 using System;
 
