@@ -2081,7 +2081,6 @@ namespace SolvoVio
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            Key KeyValue = e.ImeProcessedKey;
             try
             {
                 if (StatusMessage.Text == "Debug Mode")

@@ -165,7 +165,7 @@ namespace SolvoVio.Connection
                 string url = "/script/status";
                 var sc = await tmpCtrl.GetAsync(url);
                 // GetAsync returns the negated HTTP status on failure, so -401 means Unauthorized.
-                if ((Convert.ToInt32(sc.ToString()) == -401))
+                if (sc == -401)
                 {
                     lblStatus.Text = "Password error";
                     // The early return must close the loading window itself, because the close at
@@ -210,7 +210,7 @@ namespace SolvoVio.Connection
             if (ipTextbox.Background == Brushes.Red)
             {
                 // With only an OK button the result is always OK, so this always returns.
-                if (MessageBox.Show(this, "IP format is error!!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand) == MessageBoxResult.OK != false)
+                if (MessageBox.Show(this, "IP format is error!!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand) == MessageBoxResult.OK)
                 {
                     return;
                 }
@@ -218,7 +218,7 @@ namespace SolvoVio.Connection
             //檢查Port格式必須是User輸入正確格式
             else if (portTextbox.Background == Brushes.Red)
             {
-                if (MessageBox.Show(this, "Port format is error!!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand) == MessageBoxResult.OK != false)
+                if (MessageBox.Show(this, "Port format is error!!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand) == MessageBoxResult.OK)
                 {
                     return;
                 }
@@ -235,7 +235,7 @@ namespace SolvoVio.Connection
                     // The empty-password check applies only when something changed.
                     if (PasswordTextbox.Text.Trim() == "")
                     {
-                        if (MessageBox.Show(this, "Password can't be empty!!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand) == MessageBoxResult.OK != false)
+                        if (MessageBox.Show(this, "Password can't be empty!!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand) == MessageBoxResult.OK)
                         {
                             return;
                         }

@@ -29,12 +29,12 @@ namespace Welsarel.Studio.Axes
 
             if (_type == "BOOL")
             {
-                int val = (int)(data[0]);
+                int val = data[0];
                 return val.ToString();
             }
             else if (_type == "BYTE")
             {
-                uint val8 = (uint)data[0];
+                uint val8 = data[0];
                 return "16#"+val8.ToString("X");
             }
             else if (_type == "WORD")
@@ -55,7 +55,7 @@ namespace Welsarel.Studio.Axes
             else if (_type == "SINT")
             {
                 // Reinterpreted as signed, so 0xFF reads as -1.
-                int val8 = (int)(sbyte)(data[0]);
+                int val8 = (sbyte)data[0];
                 return val8.ToString();
             }
             else if (_type == "INT")
@@ -75,7 +75,7 @@ namespace Welsarel.Studio.Axes
             }
             else if (_type == "USINT")
             {
-                uint val8 = (uint)data[0];
+                uint val8 = data[0];
                 return val8.ToString();
             }
             else if (_type == "UINT")
@@ -108,7 +108,7 @@ namespace Welsarel.Studio.Axes
                 UInt64 val64 = BitConverter.ToUInt64(data, 0);
                 UInt64 ns64 = BitConverter.ToUInt64(data, 8);
 
-                var nsec = (int)(ns64/1000000);
+                var msec = (int)(ns64/1000000);
                 var secs = (int)(val64 % 60);
                 var tmp = (int)(val64 / 60);
                 var mins = tmp % 60;
@@ -116,13 +116,13 @@ namespace Welsarel.Studio.Axes
                 var hrs = tmp % 24;
                 tmp = tmp / 24;
 
-                TimeSpan tspan = new TimeSpan(tmp, hrs, mins, secs, nsec);
+                TimeSpan tspan = new TimeSpan(tmp, hrs, mins, secs, msec);
                 var dt = new DateTime(1970, 1, 1) + tspan;
                 // Seconds are printed together with their milliseconds, e.g. 5 s and 250 ms print
                 // as "5.25".
-                float fsecnsec = secs + nsec / 1000.0f;
+                float fsecmsec = secs + msec / 1000.0f;
 
-                return dt.ToString("\'DT#\'yyyy\'-\'MM\'-\'dd\'-\'HH\':\'mm\':\'") + fsecnsec.ToString();
+                return dt.ToString("\'DT#\'yyyy\'-\'MM\'-\'dd\'-\'HH\':\'mm\':\'") + fsecmsec.ToString();
             }
             else if (_type == "DATE")
             {
@@ -146,7 +146,7 @@ namespace Welsarel.Studio.Axes
                 UInt64 val64 = BitConverter.ToUInt64(data, 0);
                 UInt64 ns64 = BitConverter.ToUInt64(data, 8);
 
-                var nsec = (int)(ns64 / 1000000);
+                var msec = (int)(ns64 / 1000000);
                 var secs = (int)(val64 % 60);
                 // Example: 90061 s gives 1d1h1m1s, since 86400 + 3600 + 60 + 1 = 90061. The "ms"
                 // field shows milliseconds.
@@ -156,7 +156,7 @@ namespace Welsarel.Studio.Axes
                 var days = hrs / 24;
                 hrs = hrs % 24;
 
-                return string.Format("T#{0}d{1}h{2}m{3}s{4}ms", days, hrs, mins, secs, nsec);
+                return string.Format("T#{0}d{1}h{2}m{3}s{4}ms", days, hrs, mins, secs, msec);
             }
             else if (_type == "TOD")
             {
@@ -165,19 +165,19 @@ namespace Welsarel.Studio.Axes
 
                 // Rounds to the nearest millisecond: 1,499,999 ns gives 1 ms and 1,500,000 ns
                 // gives 2 ms.
-                var nsec = (int)((ns64 + 500000) / 1000000);
+                var msec = (int)((ns64 + 500000) / 1000000);
                 var secs = (int)(val64 % 60);
                 var hrs = (int)(val64 / 60);
                 var mins = hrs % 60;
                 hrs = hrs / 60;
                 hrs = hrs % 24;
 
-                TimeSpan tspan = new TimeSpan(0, hrs, mins, secs, nsec);
+                TimeSpan tspan = new TimeSpan(0, hrs, mins, secs, msec);
                 var dt = new DateTime(1970, 1, 1) + tspan;
-                float fsecnsec = secs + nsec / 1000.0f;
-                string fsecStr = fsecnsec.ToString();
+                float fsecmsec = secs + msec / 1000.0f;
+                string fsecStr = fsecmsec.ToString();
                 // Pads single-digit seconds so the field stays two digits wide, e.g. "05.25".
-                if (fsecnsec < 10.0f)
+                if (fsecmsec < 10.0f)
                     fsecStr = "0" + fsecStr;
 
                 return dt.ToString("\'TOD#\'HH\':\'mm\':\'")+ fsecStr;

@@ -175,8 +175,8 @@ namespace Welsarel.Studio.Axes
                     while (brkpos >= 0 && indx>0)
                     {
                         int i = indx - 1;
-                        int brkest = sym.Path.IndexOf(']', brkpos);
-                        if (symtable[i].Path.Length < brkest ||
+                        int brkend = sym.Path.IndexOf(']', brkpos);
+                        if (symtable[i].Path.Length < brkend ||
                             symtable[i].Path.Substring(0, brkpos + 1) != 
                             sym.Path.Substring(0, brkpos + 1))
                         {
@@ -186,12 +186,12 @@ namespace Welsarel.Studio.Axes
                         string uboundstr0 = symtable[i].Path.Substring
                             (brkpos + 1, uboundpos - brkpos - 1);
                         string uboundstr1 = sym.Path.Substring(brkpos + 1, 
-                            brkest - brkpos - 1);
+                            brkend - brkpos - 1);
 
                         int bound_comp = indexCompare(uboundstr0,uboundstr1);
                         if (bound_comp == 0)
                         {
-                            brkpos = sym.Path.IndexOf('[', brkest + 1);
+                            brkpos = sym.Path.IndexOf('[', brkend + 1);
                             continue;
                         }
                         else if (bound_comp < 0)
